@@ -217,7 +217,9 @@ namespace Windows.Security.Authentication.Identity.Provider
 		public IBuffer SessionNonce { get; }
 
 		/// <summary>
-		/// The host's part: raises a stage on this thread; returns whether a handler was subscribed.
+		/// The host's part: raises a stage on a thread of the pool, with no synchronization context,
+		/// as Windows raises it on a thread of its own, and waits for the handlers to return; returns
+		/// whether a handler was subscribed.
 		/// </summary>
 		public static bool RaiseAuthenticationStageChanged(SecondaryAuthenticationFactorAuthenticationStage stage)
 		{
@@ -226,7 +228,7 @@ namespace Windows.Security.Authentication.Identity.Provider
 			{
 				return false;
 			}
-			handler(null, new SecondaryAuthenticationFactorAuthenticationStageChangedEventArgs(stage));
+			Task.Run(() => handler(null, new SecondaryAuthenticationFactorAuthenticationStageChangedEventArgs(stage))).Wait();
 			return true;
 		}
 

@@ -1,10 +1,14 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 
 using Windows.Devices.Enumeration;
 using Windows.Devices.SmartCards;
+using Windows.Foundation.Diagnostics;
 
+using Sydevex.Microsoft.SDK;
 using Sydevex.Microsoft.SDK.OATH;
 using Sydevex.Microsoft.SDK.OATH.Responses;
 using Stubs;
@@ -12,9 +16,9 @@ using Xunit;
 
 namespace Sydevex.Microsoft.WindowsHello.Authentication.Tests
 {
-	public sealed class OATHClientTests
+	public sealed class SDKTests
 	{
-		public OATHClientTests()
+		public SDKTests()
 		{
 			SmartCardReader.Reset();
 		}
@@ -24,7 +28,7 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication.Tests
 		/// challenge on the key; a name the key lacks comes back in error.
 		/// </summary>
 		[Fact]
-		public async Task ListsAndCalculatesOnTheKey()
+		public async Task OATHClientListsAndCalculatesOnTheKey()
 		{
 			byte[] secret = RandomNumberGenerator.GetBytes(32);
 			YubiKey key = new YubiKey(0x01020304);
@@ -45,6 +49,25 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication.Tests
 			Response_Calculate missing = await client.Calculate("third", challenge);
 			Assert.True(missing.inError);
 			Assert.Contains("6984", missing.StatusMessage);
+		}
+
+		/// <summary>
+		/// StartLogging, LogMessage and PrepareToSuspendAsync leave the message in the logger's file.
+		/// </summary>
+		[Fact]
+		public async Task FileLoggerLeavesTheMessageInItsFile()
+		{
+			string message = "Logged " + Guid.NewGuid();
+			SydevexFileLogger logger = SydevexFileLogger.GetInstance("SDKTests");
+			logger.StartLogging();
+			logger.LogMessage(message, LoggingLevel.Verbose);
+			await logger.PrepareToSuspendAsync();
+
+			string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SDKTests.log");
+			using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+			{
+				Assert.Contains(message, reader.ReadToEnd());
+			}
 		}
 	}
 }
