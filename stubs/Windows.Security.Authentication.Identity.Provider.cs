@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 
 using Windows.Security.Cryptography;
@@ -217,9 +218,8 @@ namespace Windows.Security.Authentication.Identity.Provider
 		public IBuffer SessionNonce { get; }
 
 		/// <summary>
-		/// The host's part: raises a stage on a thread of the pool, with no synchronization context,
-		/// as Windows raises it on a thread of its own, and waits for the handlers to return; returns
-		/// whether a handler was subscribed.
+		/// The host's part: raises a stage on a thread of its own, with no synchronization context, as
+		/// Windows does, and waits for the handlers to return; returns whether a handler was subscribed.
 		/// </summary>
 		public static bool RaiseAuthenticationStageChanged(SecondaryAuthenticationFactorAuthenticationStage stage)
 		{
@@ -228,7 +228,9 @@ namespace Windows.Security.Authentication.Identity.Provider
 			{
 				return false;
 			}
-			Task.Run(() => handler(null, new SecondaryAuthenticationFactorAuthenticationStageChangedEventArgs(stage))).Wait();
+			Thread raising = new Thread(() => handler(null, new SecondaryAuthenticationFactorAuthenticationStageChangedEventArgs(stage)));
+			raising.Start();
+			raising.Join();
 			return true;
 		}
 
