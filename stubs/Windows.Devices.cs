@@ -145,7 +145,7 @@ namespace Windows.Devices.SmartCards
 
 	public sealed class SmartCardConnection : IDisposable
 	{
-		private YubiKey _Card;
+		private readonly YubiKey _Card;
 
 		internal SmartCardConnection(YubiKey card)
 		{
@@ -157,21 +157,16 @@ namespace Windows.Devices.SmartCards
 		/// </summary>
 		public Task<IBuffer> TransmitAsync(IBuffer command)
 		{
-			if (_Card == null)
-			{
-				throw new ObjectDisposedException(nameof(SmartCardConnection));
-			}
 			byte[] apdu;
 			CryptographicBuffer.CopyToByteArray(command, out apdu);
 			return Task.FromResult(CryptographicBuffer.CreateFromByteArray(_Card.Transmit(apdu)));
 		}
 
 		/// <summary>
-		/// Closes the connection.
+		/// Closes the connection; the stand-in holds nothing open.
 		/// </summary>
 		public void Dispose()
 		{
-			_Card = null;
 		}
 	}
 }
