@@ -15,7 +15,7 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication.Example
 		/// </summary>
 		public static int Main()
 		{
-			SmartCardReader.PlugIn("Sydevex Yubikey (0001) 0", SignIn.CompanionKey(SERIAL, true));
+			SmartCardReader.PlugIn("Sydevex Yubikey (0001) 0", SignIn.CompanionKey(SERIAL));
 
 			SignIn signIn = new SignIn();
 			signIn.Start();

@@ -35,9 +35,9 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication.Example
 
 		/// <summary>
 		/// A key holding this machine's two credentials with fresh secrets; registers its DeviceId
-		/// for the user with the same secrets when asked.
+		/// for the user with the same secrets.
 		/// </summary>
-		public static YubiKey CompanionKey(uint serial, bool register)
+		public static YubiKey CompanionKey(uint serial)
 		{
 			string deviceId = DeviceIdFor(serial);
 			byte[] deviceKey = RandomNumberGenerator.GetBytes(32);
@@ -45,10 +45,7 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication.Example
 			YubiKey key = new YubiKey(serial);
 			key.PutCredential(deviceId + "DeviceKey", deviceKey);
 			key.PutCredential(deviceId + "AuthKey", authenticationKey);
-			if (register)
-			{
-				SecondaryAuthenticationFactorRegistration.RegisterDevice(deviceId, "YubiKey " + serial, deviceKey, authenticationKey);
-			}
+			SecondaryAuthenticationFactorRegistration.RegisterDevice(deviceId, "YubiKey " + serial, deviceKey, authenticationKey);
 			return key;
 		}
 

@@ -394,8 +394,10 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication
 					{
 						LogMessage(_CurrentType, "There are no Secondary Authentication Factors registered on the system for this user.");
 						// With no registrations for the user, this notification is shown again on
-						// every pass of the loop.
+						// every pass of the loop, and the list is read again to find a device
+						// registered meanwhile.
 						await SecondaryAuthenticationFactorAuthentication.ShowNotificationMessageAsync("your YubiKey", SecondaryAuthenticationFactorAuthenticationMessage.UnauthorizedUser);
+						UserAuthenticatorList = await SecondaryAuthenticationFactorRegistration.FindAllRegisteredDeviceInfoAsync(SecondaryAuthenticationFactorDeviceFindScope.User);
 					}
 					if (!ReadytoCollectingCredential)
 					{
@@ -458,7 +460,7 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication
             // Attempt Authentication
             LogMessage(_CurrentType, "Attempt to Authenticate");
 
-            // At most three expired-nonce retries per call; each pass asks Windows for fresh
+            // At most three retries per call; each pass asks Windows for fresh
             // device and session nonces through StartAuthenticationAsync.
             while (!Authenticated && (authretrycount < 3))
             {
@@ -532,12 +534,13 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication
                         // must be computed before the session key is asked.
                         Response_Calculate _CalcResponseFirst = await _Authenticator.Calculate(_DeviceIdHMACKey, _HostChallenge);
 
-                        // An error is only logged; execution continues and reads
-                        // ChallengeResponse.Response, so a failed calculation surfaces as an
-                        // exception that the surrounding catch logs before retrying.
+                        // A failed calculation aborts the started authentication and counts as a retry.
                         if (_CalcResponseFirst.inError)
                         {
                             LogMessage(_CurrentType, string.Format("Device Key Failure Message: {0}, StatusCode: {1}", _CalcResponseFirst.StatusMessage, _CalcResponseFirst.StatusMessage));
+                            await AuthResult.Authentication.AbortAuthenticationAsync("Device Key HMAC Calculation Failed");
+                            authretrycount++;
+                            continue;
                         }
 
                         //
@@ -566,6 +569,9 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication
                         if (_CalcResponse.inError)
                         {
                             LogMessage(_CurrentType, string.Format("Auth Key Failure Message: {0} StatusCode: {1}", _CalcResponse.StatusMessage, _CalcResponse.StatusMessage));
+                            await AuthResult.Authentication.AbortAuthenticationAsync("Auth Key HMAC Calculation Failed");
+                            authretrycount++;
+                            continue;
                         }
 
                         //
@@ -579,9 +585,7 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication
                         // The device HMAC and the session HMAC are passed in this order; swapping
                         // them would make Windows reject the result.
                         SecondaryAuthenticationFactorFinishAuthenticationStatus _CompletionStatus = await AuthResult.Authentication.FinishAuthenticationAsync(ChallengeResponseBuffer, _BufferSessionResponse);
-                        // Only an expired nonce counts toward the three retries; any other status
-                        // that is neither NonceExpired nor Completed leaves both the counter and
-                        // Authenticated unchanged, so the loop keeps starting new authentications.
+                        // Any status other than Completed counts toward the three retries.
                         if (_CompletionStatus == SecondaryAuthenticationFactorFinishAuthenticationStatus.NonceExpired)
                         {
                             authretrycount++;
@@ -591,6 +595,11 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication
                         {
                             LogMessage(_CurrentType, "Token is Authenticated");
                             Authenticated = true;
+                        }
+                        else
+                        {
+                            authretrycount++;
+                            LogMessage(_CurrentType, "Finishing Authentication Failed: " + _CompletionStatus + ", retrycounter: " + authretrycount);
                         }
 
                         AuthResult = null;

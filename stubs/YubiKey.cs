@@ -29,12 +29,14 @@ namespace Stubs
 		}
 
 		/// <summary>
-		/// The host's part: puts an HMAC-SHA256 credential with this name and secret on the key.
+		/// The host's part: puts an HMAC-SHA256 credential with this name and secret on the key,
+		/// replacing one of the same name as OATH PUT does.
 		/// </summary>
 		public void PutCredential(string name, byte[] secret)
 		{
 			lock (_Lock)
 			{
+				_Credentials.RemoveAll(credential => credential.Key == name);
 				_Credentials.Add(new KeyValuePair<string, byte[]>(name, secret));
 			}
 		}

@@ -37,7 +37,7 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication.Tests
 			YubiKey otherMachines = new YubiKey(1111);
 			otherMachines.PutCredential("_hidden:WHello:1111:zzzzzzzzDeviceKey", RandomNumberGenerator.GetBytes(32));
 			SmartCardReader.PlugIn("Sydevex Yubikey (0001) 0", otherMachines);
-			SmartCardReader.PlugIn("Sydevex Yubikey (0002) 0", SignIn.CompanionKey(2222, true));
+			SmartCardReader.PlugIn("Sydevex Yubikey (0002) 0", SignIn.CompanionKey(2222));
 
 			SignIn signIn = new SignIn();
 			signIn.Start();
@@ -51,7 +51,7 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication.Tests
 		[Fact]
 		public void SignsInWithAKeyPluggedInLate()
 		{
-			YubiKey key = SignIn.CompanionKey(3333, true);
+			YubiKey key = SignIn.CompanionKey(3333);
 			SignIn signIn = new SignIn();
 			signIn.Start();
 			Thread.Sleep(1200);
@@ -69,7 +69,7 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication.Tests
 		public void RetriesAStartRefusedByPolicy()
 		{
 			SecondaryAuthenticationFactorAuthentication.DisabledByPolicy = true;
-			SmartCardReader.PlugIn("Sydevex Yubikey (0001) 0", SignIn.CompanionKey(4444, true));
+			SmartCardReader.PlugIn("Sydevex Yubikey (0001) 0", SignIn.CompanionKey(4444));
 			SignIn signIn = new SignIn();
 			signIn.Start();
 			SignIn.WaitFor(() => SecondaryAuthenticationFactorAuthentication.Notifications.Contains(SecondaryAuthenticationFactorAuthenticationMessage.DisabledByPolicy)
@@ -82,16 +82,51 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication.Tests
 		}
 
 		/// <summary>
-		/// With no companion device registered for the user, UnauthorizedUser is shown. The task's
-		/// scan never returns then; StoppingAuthentication still lets Run return.
+		/// With no companion device registered for the user, UnauthorizedUser is shown until a key is
+		/// registered and plugged in; then it signs in.
 		/// </summary>
 		[Fact]
-		public void ShowsUnauthorizedUserWithoutARegisteredDevice()
+		public void ShowsUnauthorizedUserUntilAKeyIsRegistered()
 		{
-			SmartCardReader.PlugIn("Sydevex Yubikey (0001) 0", SignIn.CompanionKey(5555, false));
 			SignIn signIn = new SignIn();
 			signIn.Start();
 			SignIn.WaitFor(() => SecondaryAuthenticationFactorAuthentication.Notifications.Contains(SecondaryAuthenticationFactorAuthenticationMessage.UnauthorizedUser), "UnauthorizedUser");
+
+			SmartCardReader.PlugIn("Sydevex Yubikey (0001) 0", SignIn.CompanionKey(5555));
+			Assert.Equal(COMPLETED, SignIn.WaitForOutcome());
+			Assert.True(signIn.Stop());
+		}
+
+		/// <summary>
+		/// A registered key missing its AuthKey credential: each started authentication is aborted.
+		/// Holding a wrong one: Windows refuses the HMACs. Either way three tries count, then the task
+		/// waits before trying again, and signs in once the key holds the right credential.
+		/// </summary>
+		[Fact]
+		public void RetriesAKeyMissingItsAuthKeyOrHoldingAWrongOne()
+		{
+			string deviceId = SignIn.DeviceIdFor(6666);
+			byte[] deviceKey = RandomNumberGenerator.GetBytes(32);
+			byte[] authenticationKey = RandomNumberGenerator.GetBytes(32);
+			SecondaryAuthenticationFactorRegistration.RegisterDevice(deviceId, "YubiKey 6666", deviceKey, authenticationKey);
+			YubiKey key = new YubiKey(6666);
+			key.PutCredential(deviceId + "DeviceKey", deviceKey);
+			SmartCardReader.PlugIn("Sydevex Yubikey (0001) 0", key);
+			SignIn signIn = new SignIn();
+			signIn.Start();
+
+			SignIn.WaitFor(() => SecondaryAuthenticationFactorAuthentication.Aborts.Count >= 3, "three aborts");
+			Thread.Sleep(100);
+			Assert.Equal(3, SecondaryAuthenticationFactorAuthentication.Aborts.Count);
+			Assert.Empty(SecondaryAuthenticationFactorAuthentication.FinishOutcomes);
+
+			key.PutCredential(deviceId + "AuthKey", RandomNumberGenerator.GetBytes(32));
+			SignIn.WaitFor(() => SecondaryAuthenticationFactorAuthentication.FinishOutcomes.Count >= 3, "three refused finishes");
+			Thread.Sleep(100);
+			Assert.Equal(3, SecondaryAuthenticationFactorAuthentication.FinishOutcomes.Count(outcome => outcome == SecondaryAuthenticationFactorFinishAuthenticationStatus.Failed));
+
+			key.PutCredential(deviceId + "AuthKey", authenticationKey);
+			SignIn.WaitFor(() => SecondaryAuthenticationFactorAuthentication.FinishOutcomes.Contains(COMPLETED), "the sign-in to complete");
 			Assert.True(signIn.Stop());
 		}
 
