@@ -51,16 +51,14 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication
 		{
 			try
 			{
-				IBackgroundTaskInstance taskInstance2 = taskInstance;
-
 				// Get a deferral so we can use an awaitable API to keep the
 				// task running. We just have to remember to call Complete
 				// on the deferral object when we are finished.
-				BackgroundTaskDeferral taskInstance_Deferral = taskInstance2.GetDeferral();  // This gets the _API from the BackgroundTaskInstance variable
+				BackgroundTaskDeferral taskInstance_Deferral = taskInstance.GetDeferral();
 
 				_CurrentType = GetType().ToString();
 
-				LogMessage(_CurrentType, String.Format("Starting Run: {0} Application Version: {1}", taskInstance2.Task.Name.ToString(), getAppVersion()));
+				LogMessage(_CurrentType, String.Format("Starting Run: {0} Application Version: {1}", taskInstance.Task.Name, getAppVersion()));
 
 				// Event to syncronize the termination of the operation with the system request.
 				LogMessage(_CurrentType, "Setting up ManualReset Event");
