@@ -516,8 +516,8 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication
                         string _DeviceIdHMACKey = _SecondaryAuthenticationFactor.DeviceId + "DeviceKey";
                         string _SessionHMACKey = _SecondaryAuthenticationFactor.DeviceId + "AuthKey";
 
-                        var _HostChallenge = new byte[0];
-                        var _SessionNonce = new byte[0];
+                        byte[] _HostChallenge;
+                        byte[] _SessionNonce;
 
                         LogMessage(_CurrentType, String.Format("Device Nonce[{0}]: {1}", AuthResult.Authentication.DeviceNonce.Length, CryptographicBuffer.EncodeToBase64String(AuthResult.Authentication.DeviceNonce)));
                         LogMessage(_CurrentType, String.Format("Session Nonce[{0}]: {1}", AuthResult.Authentication.SessionNonce.Length, CryptographicBuffer.EncodeToBase64String(AuthResult.Authentication.SessionNonce)));
@@ -553,10 +553,8 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication
 
                         // The session challenge is the device-key HMAC followed by the session
                         // nonce; for example a 32-byte HMAC and a 32-byte nonce give a 64-byte
-                        // challenge. The array allocated here is replaced at once by the Concat
-                        // result on the next line.
-                        var sessionChallenge = new byte[_CalcResponseFirst.ChallengeResponse.Response.Length + _SessionNonce.Length];
-                        sessionChallenge = _CalcResponseFirst.ChallengeResponse.Response.Concat(_SessionNonce).ToArray();
+                        // challenge.
+                        var sessionChallenge = _CalcResponseFirst.ChallengeResponse.Response.Concat(_SessionNonce).ToArray();
 
                         LogMessage(_CurrentType, string.Format("Challenging Auth Key: {0}, Challenge Length: {1}", _SessionHMACKey, sessionChallenge.Length));
                         LogMessage(_CurrentType, "Session Challenge: " + Convert.ToBase64String(sessionChallenge));
