@@ -352,14 +352,14 @@ namespace Sydevex.Microsoft.WindowsHello.Authentication
 							LogMessage(_CurrentType, "There are no YubiKeys plugged into the system");
 
 							// Extract names for notification
-							StringBuilder _UserAuthenticatorList = new StringBuilder();
+							StringBuilder _UserAuthenticatorNames = new StringBuilder();
 							foreach (var item in UserAuthenticatorList)
 							{
-								_UserAuthenticatorList.Append(item.DeviceFriendlyName);
-								_UserAuthenticatorList.Append(", ");
+								_UserAuthenticatorNames.Append(item.DeviceFriendlyName);
+								_UserAuthenticatorNames.Append(", ");
 							}
 
-							LogMessage(_CurrentType, string.Format("There are no YubiKeys inserted, insert the YubiKey ({0}) and try again", _UserAuthenticatorList.ToString()));
+							LogMessage(_CurrentType, string.Format("There are no YubiKeys inserted, insert the YubiKey ({0}) and try again", _UserAuthenticatorNames.ToString()));
 
 						}
 						else  // 1 or more matches found.
